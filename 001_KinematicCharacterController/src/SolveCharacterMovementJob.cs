@@ -1,4 +1,3 @@
-using KinematicCharacterController.GCOpt;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;
