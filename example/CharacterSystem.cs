@@ -90,6 +90,16 @@ namespace Example
         }
 
         /// <summary>
+        /// The example's own input: the walking velocity while grounded, gravity while airborne.
+        /// </summary>
+        public void Move(int index, float3 walkVelocity)
+        {
+            MotorJobData data = Motors[index];
+            data.BaseVelocity = data.WasStableOnGround != 0 ? walkVelocity : data.BaseVelocity + new float3(0f, -9.81f, 0f) * data.DeltaTime;
+            Motors[index] = data;
+        }
+
+        /// <summary>
         /// One fixed frame: prepare, cast, prepare the secondary casts, cast, solve, then carry the
         /// results of every active slot into its next frame.
         /// </summary>

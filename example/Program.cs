@@ -50,9 +50,7 @@ for (int frame = 1; frame <= 70; frame++)
 {
     for (int i = 0; i < 3; i++)
     {
-        MotorJobData data = characters.Motors[i];
-        data.BaseVelocity = data.WasStableOnGround != 0 ? walkVelocities[i] : data.BaseVelocity + new float3(0f, -9.81f, 0f) * data.DeltaTime;
-        characters.Motors[i] = data;
+        characters.Move(i, walkVelocities[i]);
     }
 
     characters.Simulate();
