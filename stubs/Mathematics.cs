@@ -40,9 +40,9 @@ namespace Unity.Mathematics
     {
         public static readonly quaternion identity = new quaternion(N.Quaternion.Identity);
 
-        public N.Quaternion value;
+        internal N.Quaternion value;
 
-        public quaternion(N.Quaternion value)
+        internal quaternion(N.Quaternion value)
         {
             this.value = value;
         }
@@ -65,7 +65,7 @@ namespace Unity.Mathematics
         public static float3 normalizesafe(float3 x, float3 defaultvalue = default)
         {
             float len = length(x);
-            return len > 0f && !float.IsInfinity(len) ? x / len : defaultvalue;
+            return len > 0f ? x / len : defaultvalue;
         }
 
         public static float sqrt(float x) => (float)System.Math.Sqrt(x);
