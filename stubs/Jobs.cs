@@ -1,5 +1,5 @@
 // Stand-in for the engine: the job, collection and Burst types that the character controller uses.
-// There is no scheduler; a caller runs a job by calling Execute for each index.
+// There is no scheduler; a caller runs a job by calling Execute for each index, or Run for an IJob.
 using System;
 using UnityEngine;
 
@@ -13,6 +13,17 @@ namespace Unity.Jobs
     public interface IJobParallelFor
     {
         void Execute(int index);
+    }
+
+    public static class IJobExtensions
+    {
+        /// <summary>
+        /// Runs a copy of the job, as the engine does: fields set on the struct itself are lost.
+        /// </summary>
+        public static void Run<T>(this T jobData) where T : struct, IJob
+        {
+            jobData.Execute();
+        }
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using KinematicCharacterController;
 using Unity.Collections;
+using Unity.Jobs;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Jobs;
@@ -20,11 +21,12 @@ namespace Tests
                 CharacterUp = new float3(upX, upY, upZ),
                 Normal = new float3(nX, nY, nZ) * 2f,
                 MaxSlopeAngleCos = maxSlopeAngleCos,
+                IsStable = new NativeArray<bool>(1, Allocator.Persistent),
             };
 
-            job.Execute();
+            job.Run();
 
-            Assert.Equal(stable, job.IsStable);
+            Assert.Equal(stable, job.IsStable[0]);
         }
 
         [Fact]

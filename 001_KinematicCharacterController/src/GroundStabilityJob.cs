@@ -17,7 +17,10 @@ namespace KinematicCharacterController
 
         [ReadOnly] public float MaxSlopeAngleCos;
 
-        public bool IsStable;
+        /// <summary>
+        /// One slot. The job runs on a copy of this struct, so the result goes to shared memory.
+        /// </summary>
+        [WriteOnly] public NativeArray<bool> IsStable;
 
         public void Execute()
         {
@@ -25,7 +28,7 @@ namespace KinematicCharacterController
             // Both vectors are normalized, so the dot product is the cosine of the angle between
             // them. With a 45° limit (cos ≈ 0.707), a normal tilted 30° gives 0.866 and is stable.
             // Both vectors must be non-zero.
-            IsStable = SameDirectionDot >= MaxSlopeAngleCos;
+            IsStable[0] = SameDirectionDot >= MaxSlopeAngleCos;
         }
     }
 
