@@ -47,15 +47,15 @@ namespace KinematicCharacterController
 
             bool moveHit = false;
             bool hitStable = false;
-            bool hitDetectedSubstep2 = false;
-            float3 characterUp = motorData.CharacterUp;
+            bool hitDetectedSubstep1 = false;
+            float3 substep1ObstructionNormal = motorData.CharacterUp;
 
             RaycastHit hitInfoMovement = Substep1Hits[index];
 
             // Movement collision projection
             if (motorData.SolveMovementCollisions != 0 && hitInfoMovement.colliderInstanceID != 0 && hitInfoMovement.distance > 0f)
             {
-                float3 hitNormal = (float3)hitInfoMovement.normal;
+                float3 hitNormal = hitInfoMovement.normal;
 
                 bool collisionIsStableOnGround = motorData.SolveGrounding != 0 && 
                     dot(hitNormal, motorData.CharacterUp) >= motorData.MaxStableSlopeCos;
@@ -64,18 +64,17 @@ namespace KinematicCharacterController
                     hitNormal, wasStable, mustUnground,
                     collisionIsStableOnGround, motorData.LastGroundNormal, motorData.CharacterUp);
 
-                hitDetectedSubstep2 = true;
+                hitDetectedSubstep1 = true;
                 hitStable = collisionIsStableOnGround;
-                // From here on, characterUp means the first obstruction normal. The substep-2
-                // push-out test and the crease tangent depend on this.
-                characterUp = obstructionNormal;
+                // The substep-2 push-out test and the crease tangent read this normal.
+                substep1ObstructionNormal = obstructionNormal;
 
                 hitData.HasMovementHit = 1;
                 hitData.MovementHitIsStable = (byte)((collisionIsStableOnGround || motorData.SteppedInSubstep1 != 0) ? 1 : 0);
                 hitData.ValidStepDetected = motorData.SteppedInSubstep1;
                 hitData.MovementColliderInstanceID = hitInfoMovement.colliderInstanceID;
                 hitData.MovementHitNormal = hitNormal;
-                hitData.MovementHitPoint = (float3)hitInfoMovement.point;
+                hitData.MovementHitPoint = hitInfoMovement.point;
                 hitData.MovementObstructionNormal = obstructionNormal;
                 hitData.AtCharacterPosition = position;
                 hitData.AtCharacterRotation = motorData.TransientRotation;
@@ -124,7 +123,7 @@ namespace KinematicCharacterController
                             float movementExecutionDistance = max(0f, hitDist - 0.01f);
                             position += remainingDisplacementDir * movementExecutionDistance;
 
-                            float3 hitNormal = (float3)hitInfoSubstep2.normal;
+                            float3 hitNormal = hitInfoSubstep2.normal;
                             bool collisionIsStableOnGround = motorData.SolveGrounding != 0 && 
                                 dot(hitNormal, motorData.CharacterUp) >= motorData.MaxStableSlopeCos;
 
@@ -146,10 +145,10 @@ namespace KinematicCharacterController
 
                             if (tinyMovement > 0f)
                             {
-                                // After a first-substep hit, characterUp holds that hit's
-                                // obstruction normal. The push-out is skipped when this normal
-                                // faces against it by more than -0.2.
-                                if (!hitDetectedSubstep2 || dot(obstructionNormal, characterUp) >= -0.2f)
+                                // After a first-substep hit, the push-out is skipped when this
+                                // normal faces against that hit's obstruction normal by more than
+                                // -0.2.
+                                if (!hitDetectedSubstep1 || dot(obstructionNormal, substep1ObstructionNormal) >= -0.2f)
                                 {
                                     position += obstructionNormal * min(0.01f, tinyMovement);
                                 }
@@ -160,7 +159,7 @@ namespace KinematicCharacterController
                             // Two unstable hits in a row form a crease. A grounded character
                             // stops. Otherwise velocity is kept only along the crease line, the
                             // cross product of both obstruction normals.
-                            if (hitDetectedSubstep2 && !hitStable && !collisionIsStableOnGround)
+                            if (hitDetectedSubstep1 && !hitStable && !collisionIsStableOnGround)
                             {
                                 if (wasStable && !mustUnground)
                                 {
@@ -168,7 +167,7 @@ namespace KinematicCharacterController
                                 }
                                 else
                                 {
-                                    float3 obstructionTangent = normalizesafe(cross(characterUp, obstructionNormal));
+                                    float3 obstructionTangent = normalizesafe(cross(substep1ObstructionNormal, obstructionNormal));
                                     baseVelocity = obstructionTangent * dot(baseVelocity, obstructionTangent);
                                 }
                             }
@@ -184,7 +183,7 @@ namespace KinematicCharacterController
                             hitData.Substep2HitIsStable = collisionIsStableOnGround ? (byte)1 : (byte)0;
                             hitData.Substep2ColliderInstanceID = hitInfoSubstep2.colliderInstanceID;
                             hitData.Substep2HitNormal = hitNormal;
-                            hitData.Substep2HitPoint = (float3)hitInfoSubstep2.point;
+                            hitData.Substep2HitPoint = hitInfoSubstep2.point;
                             hitData.Substep2ObstructionNormal = obstructionNormal;
                         }
                     }
@@ -227,8 +226,8 @@ namespace KinematicCharacterController
 
                     if (primaryCastFoundGround)
                     {
-                        foundGroundNormal = (float3)primaryCastHitInfo.normal;
-                        foundGroundPoint = (float3)primaryCastHitInfo.point;
+                        foundGroundNormal = primaryCastHitInfo.normal;
+                        foundGroundPoint = primaryCastHitInfo.point;
                         foundGroundColliderID = primaryCastHitInfo.colliderInstanceID;
                         groundDot = dot(foundGroundNormal, motorData.CharacterUp);
                         isStableOnGround = groundDot >= motorData.MaxStableSlopeCos;
@@ -281,8 +280,8 @@ namespace KinematicCharacterController
                                 // hit as if the primary cast had found it.
                                 primaryCastFoundGround = true;
 
-                                foundGroundNormal = (float3)secondaryCastHitInfo.normal;
-                                foundGroundPoint = (float3)secondaryCastHitInfo.point;
+                                foundGroundNormal = secondaryCastHitInfo.normal;
+                                foundGroundPoint = secondaryCastHitInfo.point;
                                 foundGroundColliderID = secondaryCastHitInfo.colliderInstanceID;
                                 groundDot = secondaryCastFoundGroundSignedCos;
                             }
@@ -432,13 +431,13 @@ namespace KinematicCharacterController
 
                         if (!wasStable)
                         {
-                            float3 velocityOnPerpOfGroundS2 = (baseVelocity - (motorData.CharacterUp * dot(baseVelocity, motorData.CharacterUp)));
-                            float velocityOnPerpMagnitudeS2 = length(velocityOnPerpOfGroundS2);
+                            float3 velocityOnPerpOfGround = (baseVelocity - (motorData.CharacterUp * dot(baseVelocity, motorData.CharacterUp)));
+                            float velocityOnPerpMagnitude = length(velocityOnPerpOfGround);
 
-                            if (velocityOnPerpMagnitudeS2 > 0.00001f)
+                            if (velocityOnPerpMagnitude > 0.00001f)
                             {
                                 baseVelocity = BurstMathUtils.GetDirectionTangentToSurface(
-                                    velocityOnPerpOfGroundS2, movementGroundNormal, motorData.CharacterUp) * velocityOnPerpMagnitudeS2;
+                                    velocityOnPerpOfGround, movementGroundNormal, motorData.CharacterUp) * velocityOnPerpMagnitude;
                             }
                             else
                             {
