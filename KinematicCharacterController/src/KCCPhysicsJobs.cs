@@ -24,11 +24,11 @@ namespace KinematicCharacterController
 
         public void Execute()
         {
-            float SameDirectionDot = dot(normalize(CharacterUp), normalize(Normal));
+            float sameDirectionDot = dot(normalize(CharacterUp), normalize(Normal));
             // Both vectors are normalized, so the dot product is the cosine of the angle between
             // them. With a 45° limit (cos ≈ 0.707), a normal tilted 30° gives 0.866 and is stable.
             // Both vectors must be non-zero.
-            IsStable[0] = SameDirectionDot >= MaxSlopeAngleCos;
+            IsStable[0] = sameDirectionDot >= MaxSlopeAngleCos;
         }
     }
 
@@ -277,7 +277,7 @@ namespace KinematicCharacterController
 
             _tlsCapsuleCommands[0] = new CapsulecastCommand(point1, point2, radius, direction, distance, layerMask);
 
-            var handle = UnityEngine.CapsulecastCommand.ScheduleBatch(_tlsCapsuleCommands, _tlsCapsuleResults, 1, default);
+            var handle = CapsulecastCommand.ScheduleBatch(_tlsCapsuleCommands, _tlsCapsuleResults, 1, default);
             // This blocks the calling thread, and the result is read only after it returns.
             handle.Complete();
 
@@ -330,7 +330,7 @@ namespace KinematicCharacterController
 
             _tlsRaycastCommands[0] = new RaycastCommand(origin, direction, distance, layerMask, 1);
 
-            var handle = UnityEngine.RaycastCommand.ScheduleBatch(_tlsRaycastCommands, _tlsRaycastResults, 1, default);
+            var handle = RaycastCommand.ScheduleBatch(_tlsRaycastCommands, _tlsRaycastResults, 1, default);
             handle.Complete();
 
             RaycastHit unityHit = _tlsRaycastResults[0];

@@ -53,7 +53,6 @@ namespace KinematicCharacterController
             data.CharacterForward = math.mul(data.TransientRotation, new float3(0f, 0f, 1f));
             data.CharacterRight = math.mul(data.TransientRotation, new float3(1f, 0f, 0f));
 
-            float fixedDeltaTime = data.DeltaTime;
             // An unground request or running timer cancels the previous grounded state for this
             // frame.
             bool wasStableOnGround = data.WasStableOnGround != 0 && data.MustUnground == 0 && data.MustUngroundTimeCounter <= 0f;
@@ -117,7 +116,7 @@ namespace KinematicCharacterController
 
             // Example: BaseVelocity (2,0,0) at a DeltaTime of 0.02 gives (0.04,0,0), plus any
             // MovePosition displacement.
-            float3 displacement = moveDisplacement + ((data.BaseVelocity + data.AttachedRigidbodyVelocity) * fixedDeltaTime);
+            float3 displacement = moveDisplacement + ((data.BaseVelocity + data.AttachedRigidbodyVelocity) * data.DeltaTime);
 
             if (data.HasPlanarConstraint != 0)
             {
@@ -146,18 +145,18 @@ namespace KinematicCharacterController
 
                 if (data.StepHandling != 0 && (data.WasStableOnGround != 0 || data.AllowSteppingWithoutStableGrounding != 0))
                 {
-                    float3 directionRight = displacement - (data.CharacterUp * math.dot(displacement, data.CharacterUp));
-                    float directionRightSq = math.lengthsq(directionRight);
-                    if (directionRightSq > 1e-8f)
+                    float3 horizontalDisplacement = displacement - (data.CharacterUp * math.dot(displacement, data.CharacterUp));
+                    float horizontalDisplacementSq = math.lengthsq(horizontalDisplacement);
+                    if (horizontalDisplacementSq > 1e-8f)
                     {
-                        float dirRightMag = math.sqrt(directionRightSq);
-                        float3 directionRightNormalized = directionRight / dirRightMag;
+                        float horizontalDistance = math.sqrt(horizontalDisplacementSq);
+                        float3 horizontalDirection = horizontalDisplacement / horizontalDistance;
                         // The ray runs just above step height along the horizontal move. Example:
                         // radius 0.5 and a 0.04 move give a length of 0.57. The second pass reads
                         // no hit, or a hit at distance 0, as room to step.
                         float3 stepRaycastStartPoint = data.TransientPosition + (data.CharacterUp * (data.MaxStepHeight + 0.01f));
-                        float stepCastLength = data.CapsuleRadius + dirRightMag + 0.03f;
-                        StepCommands[index] = new RaycastCommand(DefaultPhysicsScene, stepRaycastStartPoint, directionRightNormalized, stepCastLength, data.CollidableLayers, 1);
+                        float stepCastLength = data.CapsuleRadius + horizontalDistance + 0.03f;
+                        StepCommands[index] = new RaycastCommand(DefaultPhysicsScene, stepRaycastStartPoint, horizontalDirection, stepCastLength, data.CollidableLayers, 1);
                     }
                     else
                     {
@@ -207,9 +206,9 @@ namespace KinematicCharacterController
                 }
 
                 // Only layers that are both collidable and stable ground can count as ground.
-                int collidableLayers = data.CollidableLayers & data.StableGroundLayers;
+                int groundLayers = data.CollidableLayers & data.StableGroundLayers;
 
-                GroundCommands[index] = new SpherecastCommand(DefaultPhysicsScene, groundProbeStart, groundProbeRadius, -data.CharacterUp, groundProbeBackstep + downwardCheckLength, collidableLayers);
+                GroundCommands[index] = new SpherecastCommand(DefaultPhysicsScene, groundProbeStart, groundProbeRadius, -data.CharacterUp, groundProbeBackstep + downwardCheckLength, groundLayers);
             }
             else
             {

@@ -123,8 +123,8 @@ namespace KinematicCharacterController
                             // Lifts by the full step height and applies the rest of the horizontal
                             // move with no further sweep. The lengthened ground probe below
                             // settles the height.
-                            float3 directionRight = direction * distance - (data.CharacterUp * math.dot(direction * distance, data.CharacterUp));
-                            substep1Position += (data.CharacterUp * data.MaxStepHeight) + directionRight;
+                            float3 horizontalDisplacement = direction * distance - (data.CharacterUp * math.dot(direction * distance, data.CharacterUp));
+                            substep1Position += (data.CharacterUp * data.MaxStepHeight) + horizontalDisplacement;
 
                             data.SteppedInSubstep1 = 1;
                             data.LastMovementIterationFoundAnyGround = 1;
@@ -163,9 +163,9 @@ namespace KinematicCharacterController
 
                                 // The second sweep starts 0.002 off the hit surface, with the same
                                 // backoff and extra length as the first.
-                                float3 normal = hitNormal * 0.002f;
-                                float3 bottomHemiSecondary = substep1Position + normal + math.mul(data.TransientRotation, data.CapsuleBottomHemiOffset) - (secondaryDirection * 0.002f);
-                                float3 topHemiSecondary = substep1Position + normal + math.mul(data.TransientRotation, data.CapsuleTopHemiOffset) - (secondaryDirection * 0.002f);
+                                float3 surfaceOffset = hitNormal * 0.002f;
+                                float3 bottomHemiSecondary = substep1Position + surfaceOffset + math.mul(data.TransientRotation, data.CapsuleBottomHemiOffset) - (secondaryDirection * 0.002f);
+                                float3 topHemiSecondary = substep1Position + surfaceOffset + math.mul(data.TransientRotation, data.CapsuleTopHemiOffset) - (secondaryDirection * 0.002f);
                                 Substep2Commands[index] = new CapsulecastCommand(DefaultPhysicsScene, bottomHemiSecondary, topHemiSecondary, data.CapsuleRadius, secondaryDirection, secondaryDistance + 0.01f + 0.002f, data.CollidableLayers);
 
                                 data.RemainingDisplacement = leftoverDisplacement;
@@ -226,12 +226,12 @@ namespace KinematicCharacterController
                     }
                 }
 
-                int collidableLayers = data.CollidableLayers & data.StableGroundLayers;
+                int groundLayers = data.CollidableLayers & data.StableGroundLayers;
 
-                PostMoveGroundCommands[index] = new SpherecastCommand(DefaultPhysicsScene, groundProbeBackstepStart, groundProbeRadius, -data.CharacterUp, groundProbeBackstep + downwardCheckLength, collidableLayers);
+                PostMoveGroundCommands[index] = new SpherecastCommand(DefaultPhysicsScene, groundProbeBackstepStart, groundProbeRadius, -data.CharacterUp, groundProbeBackstep + downwardCheckLength, groundLayers);
                 // The ray from the hemisphere center gives the surface normal at a single point
                 // below the character.
-                VerifyNormalCommands[index] = new RaycastCommand(DefaultPhysicsScene, groundProbeStart, -data.CharacterUp, data.CapsuleRadius + downwardCheckLength, collidableLayers, 1);
+                VerifyNormalCommands[index] = new RaycastCommand(DefaultPhysicsScene, groundProbeStart, -data.CharacterUp, data.CapsuleRadius + downwardCheckLength, groundLayers, 1);
             }
             else
             {
